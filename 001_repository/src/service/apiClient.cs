@@ -1,0 +1,38 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using selrolin.model;
+
+namespace selrolin.service;
+
+public static class ApiClient
+{
+    private static readonly HttpClient httpClient = new HttpClient();
+
+    public static async Task<RootResponse> GetApiDataAsync(string url)
+    {
+        try
+        {
+            // Limpar os headers existentes e adicionar o header de autorização
+            httpClient.DefaultRequestHeaders.Clear();
+            httpClient.DefaultRequestHeaders.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
+
+            // Fazer a requisição GET
+            using (HttpResponseMessage response = await httpClient.GetAsync(url))
+            {
+                response.EnsureSuccessStatusCode();
+
+                // Ler a resposta JSON e mapear para a classe RootResponse
+                RootResponse data = await response.Content.ReadAsAsync<RootResponse>();
+
+                return data;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Erro ao chamar API: " + ex.Message);
+            return null;
+        }
+    }
+}
