@@ -6,6 +6,7 @@ using Oracle.ManagedDataAccess.Client;
 using log4net;
 
 namespace selrolin.repository;
+using Polly = selrolin.service.Polly;
 
 class atualizaPedido
 {

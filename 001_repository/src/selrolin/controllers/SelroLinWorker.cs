@@ -41,7 +41,7 @@ namespace zalrodex
             }
             catch (Exception e)
             {
-                _ = await selrolin.service.Polly.SendLogAsync("erro SelroLinWorker", e);
+                await selrolin.service.Polly.SendLogAsync("erro SelroLinWorker", e);
                 logger.Error("Erro ao executar SelroLinWorker: " + JsonConvert.SerializeObject(e));
                 throw;
             }
@@ -56,6 +56,7 @@ namespace zalrodex
             _timerEnviaPedidoTorderex = new Timer(EnviaPedidoTorderexCallback, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             _timerBuscaPedidoTorderex = new Timer(BuscaPedidoTorderexCallback, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             _timerEnviaDadosStatusPedidoTorderex = new Timer(EnviaDadosStatusPedidoTorderexCallback, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            _timerEnviaDadosCliente = new Timer(EnviaDadosClienteCallback, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             _timerEnviaDevolucao = new Timer(EnviaDevolucaoCallback, null, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
