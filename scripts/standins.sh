@@ -1,0 +1,34 @@
+#!/usr/bin/env bash
+# Sobe os stand-ins desta maquina (ver README): o PostgreSQL no lugar do Oracle do Consinco, numa pasta
+# de dados propria (usuario postgres, senha "consinco", 127.0.0.1:5433), com um banco "consinco" novo e
+# stubs/oracle/schema.sql; e o stand-in da Torderex em 127.0.0.1:5080, com os argumentos dados a este script.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run="$root/.run"
+mkdir -p "$run"
+pgbin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
+pgdata=/var/tmp/tortador-pgdata
+export PGHOST=127.0.0.1 PGPORT=5433 PGUSER=postgres PGPASSWORD=consinco
+
+if [ ! -s "$pgdata/PG_VERSION" ]; then
+  install -d -o postgres -m 700 "$pgdata"
+  echo "$PGPASSWORD" > /tmp/tortador-pgpass && chown postgres /tmp/tortador-pgpass
+  su postgres -s /bin/sh -c "$pgbin/initdb -D $pgdata -U postgres --auth=scram-sha-256 --pwfile=/tmp/tortador-pgpass" > "$run/initdb.log"
+  rm -f /tmp/tortador-pgpass
+fi
+if ! "$pgbin/pg_isready" -q; then
+  su postgres -s /bin/sh -c "$pgbin/pg_ctl -D $pgdata -l $pgdata/server.log -o '-h 127.0.0.1 -p 5433 -k /tmp' -w start" > /dev/null
+fi
+psql -q -d postgres -c "DROP DATABASE IF EXISTS consinco WITH (FORCE)" -c "CREATE DATABASE consinco"
+psql -q -v ON_ERROR_STOP=1 -d consinco -f "$root/stubs/oracle/schema.sql"
+
+if [ -f "$run/torderex-api.pid" ]; then kill "$(cat "$run/torderex-api.pid")" 2>/dev/null || true; fi
+dotnet build "$root/stubs/torderex-api" -o "$run/torderex-api" -v q -nologo > "$run/torderex-api-build.log"
+nohup dotnet "$run/torderex-api/torderex-api.dll" --urls "${TORDEREX_URLS:-http://127.0.0.1:5080}" "$@" > "$run/torderex-api.log" 2>&1 &
+echo $! > "$run/torderex-api.pid"
+for _ in $(seq 50); do
+  curl -s -o /dev/null http://127.0.0.1:5080/recorded && exit 0
+  sleep 0.2
+done
+echo "stand-in da Torderex nao respondeu: $run/torderex-api.log" >&2
+exit 1
