@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Sobe os stand-ins desta maquina (ver README): o PostgreSQL no lugar do Oracle do Consinco, numa pasta
 # de dados propria (usuario postgres, senha "consinco", 127.0.0.1:5433), com um banco "consinco" novo e
-# stubs/oracle/schema.sql; e o stand-in da Torderex em 127.0.0.1:5080, com os argumentos dados a este script.
+# stubs/oracle/schema.sql; e o stand-in da Torderex em http://127.0.0.1:5080 e, como o gateway do monitor
+# https://gatewaymonitor.example/api/, em https://127.0.0.1:443 (linha no /etc/hosts e certificado autoassinado
+# confiado pelo Mono), com os distribuidores de examples/installer e os argumentos dados a este script.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
@@ -22,9 +24,18 @@ fi
 psql -q -d postgres -c "DROP DATABASE IF EXISTS consinco WITH (FORCE)" -c "CREATE DATABASE consinco"
 psql -q -v ON_ERROR_STOP=1 -d consinco -f "$root/stubs/oracle/schema.sql"
 
+if [ ! -f "$run/gateway.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=gatewaymonitor.example -addext subjectAltName=DNS:gatewaymonitor.example \
+    -keyout "$run/gateway.key" -out "$run/gateway.pem" 2> /dev/null
+  cert-sync --quiet --user "$run/gateway.pem"
+fi
+grep -q gatewaymonitor.example /etc/hosts || echo "127.0.0.1 gatewaymonitor.example" >> /etc/hosts
+
 if [ -f "$run/torderex-api.pid" ]; then kill "$(cat "$run/torderex-api.pid")" 2>/dev/null || true; fi
 dotnet build "$root/stubs/torderex-api" -o "$run/torderex-api" -v q -nologo > "$run/torderex-api-build.log"
-nohup dotnet "$run/torderex-api/torderex-api.dll" --urls "${TORDEREX_URLS:-http://127.0.0.1:5080}" "$@" > "$run/torderex-api.log" 2>&1 &
+ASPNETCORE_Kestrel__Certificates__Default__Path="$run/gateway.pem" ASPNETCORE_Kestrel__Certificates__Default__KeyPath="$run/gateway.key" \
+  nohup dotnet "$run/torderex-api/torderex-api.dll" --urls "http://127.0.0.1:5080;https://127.0.0.1:443" \
+  --distributors "$root/examples/installer/distribuidores.json" "$@" > "$run/torderex-api.log" 2>&1 &
 echo $! > "$run/torderex-api.pid"
 for _ in $(seq 50); do
   curl -s -o /dev/null http://127.0.0.1:5080/recorded && exit 0
