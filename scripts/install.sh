@@ -14,10 +14,6 @@ case "${1:-install}" in
   install)
     bash "$root/scripts/standins.sh"
     dotnet build "$exemplo" -v q -nologo > /dev/null
-    for pasta in System32 SysWOW64; do
-      install -D "$root/stubs/powershell.exe" "/Windows/$pasta/WindowsPowerShell/v1.0/powershell.exe"
-    done
-    PGPASSWORD=consinco psql -q -h 127.0.0.1 -p 5433 -U postgres -d postgres -c "DROP DATABASE IF EXISTS consinco_instalacao WITH (FORCE)" -c "CREATE DATABASE consinco_instalacao"
     rm -rf "$inst"
     cp -r "$exemplo/instalacao" "$inst"
     mkdir -p "$inst/customactions"

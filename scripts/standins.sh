@@ -3,7 +3,8 @@
 # de dados propria (usuario postgres, senha "consinco", 127.0.0.1:5433), com um banco "consinco" novo e
 # stubs/oracle/schema.sql; e o stand-in da Torderex em http://127.0.0.1:5080 e, como o gateway do monitor
 # https://gatewaymonitor.example/api/, em https://127.0.0.1:443 (linha no /etc/hosts e certificado autoassinado
-# confiado pelo Mono), com os distribuidores de examples/installer e os argumentos dados a este script.
+# confiado pelo Mono), com os distribuidores de examples/installer e os argumentos dados a este script;
+# e o powershell.exe de stubs/ nos caminhos do Windows onde o instalador o procura.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
@@ -21,7 +22,10 @@ fi
 if ! "$pgbin/pg_isready" -q; then
   su postgres -s /bin/sh -c "$pgbin/pg_ctl -D $pgdata -l $pgdata/server.log -o '-h 127.0.0.1 -p 5433 -k /tmp' -w start" > /dev/null
 fi
-psql -q -d postgres -c "DROP DATABASE IF EXISTS consinco WITH (FORCE)" -c "CREATE DATABASE consinco"
+# consinco: o banco do servico; consinco_instalacao: vazio, para o instalador; consulta: usuario sem permissoes
+psql -q -d postgres -c "DROP DATABASE IF EXISTS consinco WITH (FORCE)" -c "CREATE DATABASE consinco" \
+  -c "DROP DATABASE IF EXISTS consinco_instalacao WITH (FORCE)" -c "CREATE DATABASE consinco_instalacao" \
+  -c "DO \$\$ BEGIN CREATE ROLE consulta LOGIN PASSWORD 'consulta'; EXCEPTION WHEN duplicate_object THEN NULL; END \$\$"
 psql -q -v ON_ERROR_STOP=1 -d consinco -f "$root/stubs/oracle/schema.sql"
 
 if [ ! -f "$run/gateway.pem" ]; then
@@ -29,6 +33,10 @@ if [ ! -f "$run/gateway.pem" ]; then
     -keyout "$run/gateway.key" -out "$run/gateway.pem" 2> /dev/null
   cert-sync --quiet --user "$run/gateway.pem"
 fi
+# powershell.exe onde o instalador o procura (sc.exe vai no PATH de quem roda o instalador)
+for pasta in System32 SysWOW64; do
+  install -D "$root/stubs/powershell.exe" "/Windows/$pasta/WindowsPowerShell/v1.0/powershell.exe"
+done
 grep -q gatewaymonitor.example /etc/hosts || echo "127.0.0.1 gatewaymonitor.example" >> /etc/hosts
 
 if [ -f "$run/torderex-api.pid" ]; then kill "$(cat "$run/torderex-api.pid")" 2>/dev/null || true; fi

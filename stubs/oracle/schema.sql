@@ -193,3 +193,6 @@ CREATE PROCEDURE prcp_criapedidobrinde(p_nropedvenda numeric) LANGUAGE sql AS $$
     FROM view_mad_pedvenda v
     WHERE v.nropedvenda = p_nropedvenda AND o.idforcavenda = v.pedidoid;
 $$;
+
+-- Como no Oracle, as procedures so rodam para quem recebe EXECUTE
+REVOKE EXECUTE ON ALL PROCEDURES IN SCHEMA public FROM PUBLIC;

@@ -22,9 +22,15 @@ fi
 
 case "$acao" in
   Privileges)
-    faltam=$(consulta -c "SELECT CASE WHEN has_schema_privilege('public', 'CREATE') THEN '' ELSE '|CREATE_TABLE|CREATE_VIEW|CREATE_PROCEDURE' END")
+    # As permissoes que faltam, na lista |...|FIM| do ORA-20999 que o instalador le
+    faltam=$(consulta -c "SELECT string_agg(falta, '|') FROM (
+        SELECT unnest(array['CREATE_TABLE', 'CREATE_VIEW', 'CREATE_PROCEDURE']) AS falta WHERE NOT has_schema_privilege('public', 'CREATE')
+        UNION ALL SELECT 'SYNONYM_' || upper(relname) FROM pg_class WHERE relname LIKE 'prcv%' AND NOT has_table_privilege(oid, 'SELECT')
+        UNION ALL SELECT p || '_' || upper(relname) FROM pg_class, unnest(array['INSERT', 'UPDATE', 'DELETE']) p
+                  WHERE relname LIKE 'prct%' AND relkind = 'r' AND NOT has_table_privilege(oid, p)
+        UNION ALL SELECT 'EXECUTE_' || upper(proname) FROM pg_proc WHERE proname LIKE 'prcp%' AND NOT has_function_privilege(oid, 'EXECUTE')) f")
     if [ -n "$faltam" ]; then
-      echo "ORA-20999: $faltam|FIM|" >&2
+      echo "ORA-20999: |$faltam|FIM|" >&2
       exit 1
     fi ;;
   Execute)
