@@ -28,10 +28,13 @@ psql -q -d postgres -c "DROP DATABASE IF EXISTS consinco WITH (FORCE)" -c "CREAT
   -c "DO \$\$ BEGIN CREATE ROLE consulta LOGIN PASSWORD 'consulta'; EXCEPTION WHEN duplicate_object THEN NULL; END \$\$"
 psql -q -v ON_ERROR_STOP=1 -d consinco -f "$root/stubs/oracle/schema.sql"
 
-if [ ! -f "$run/gateway.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=gatewaymonitor.example -addext subjectAltName=DNS:gatewaymonitor.example \
-    -keyout "$run/gateway.key" -out "$run/gateway.pem" 2> /dev/null
-  cert-sync --quiet --user "$run/gateway.pem"
+cert=/var/tmp/tortador-gateway
+if [ ! -f "$cert.pem" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=gatewaymonitor.example -addext subjectAltName=DNS:gatewaymonitor.example \
+    -keyout "$cert.key" -out "$cert.pem" 2> /dev/null
+  # o cert-sync nao troca um certificado de mesmo nome que ja confia: sai o antigo antes
+  rm -f ~/.config/.mono/new-certs/Trust/"$(openssl x509 -noout -subject_hash -in "$cert.pem")".0
+  cert-sync --quiet --user "$cert.pem"
 fi
 # powershell.exe onde o instalador o procura (sc.exe vai no PATH de quem roda o instalador)
 for pasta in System32 SysWOW64; do
@@ -41,7 +44,7 @@ grep -q gatewaymonitor.example /etc/hosts || echo "127.0.0.1 gatewaymonitor.exam
 
 if [ -f "$run/torderex-api.pid" ]; then kill "$(cat "$run/torderex-api.pid")" 2>/dev/null || true; fi
 dotnet build "$root/stubs/torderex-api" -o "$run/torderex-api" -v q -nologo > "$run/torderex-api-build.log"
-ASPNETCORE_Kestrel__Certificates__Default__Path="$run/gateway.pem" ASPNETCORE_Kestrel__Certificates__Default__KeyPath="$run/gateway.key" \
+ASPNETCORE_Kestrel__Certificates__Default__Path="$cert.pem" ASPNETCORE_Kestrel__Certificates__Default__KeyPath="$cert.key" \
   nohup dotnet "$run/torderex-api/torderex-api.dll" --urls "http://127.0.0.1:5080;https://127.0.0.1:443" \
   --distributors "$root/examples/installer/distribuidores.json" "$@" > "$run/torderex-api.log" 2>&1 &
 echo $! > "$run/torderex-api.pid"
