@@ -42,12 +42,11 @@ for pasta in System32 SysWOW64; do
 done
 grep -q gatewaymonitor.example /etc/hosts || echo "127.0.0.1 gatewaymonitor.example" >> /etc/hosts
 
-if [ -f "$run/torderex-api.pid" ]; then kill "$(cat "$run/torderex-api.pid")" 2>/dev/null || true; fi
+pkill -f torderex-api.dll && sleep 1 || true
 dotnet build "$root/stubs/torderex-api" -o "$run/torderex-api" -v q -nologo > "$run/torderex-api-build.log"
 ASPNETCORE_Kestrel__Certificates__Default__Path="$cert.pem" ASPNETCORE_Kestrel__Certificates__Default__KeyPath="$cert.key" \
   nohup dotnet "$run/torderex-api/torderex-api.dll" --urls "http://127.0.0.1:5080;https://127.0.0.1:443" \
   --distributors "$root/examples/installer/distribuidores.json" "$@" > "$run/torderex-api.log" 2>&1 &
-echo $! > "$run/torderex-api.pid"
 for _ in $(seq 50); do
   curl -s -o /dev/null http://127.0.0.1:5080/recorded && exit 0
   sleep 0.2
