@@ -14,6 +14,9 @@ public class ServicoTests
         Ambiente.Limpa();
         Ambiente.Enfileira(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "pedidos.json")));
         Ambiente.Sql("INSERT INTO prcv_cliente (cod_interno, name, type, document, citycode, statecode, dta_inclusao) VALUES (501, 'Mercado', 2, '123', 1, 'SP', LOCALTIMESTAMP)");
+        // as chaves ja criptografadas: os timers nao regravam o appsettings.json enquanto outros o leem
+        EncryptedSettings.FunctionKey();
+        EncryptedSettings.FunctionMonitorKey();
         var worker = new SelroLinWorker();
 
         await worker.StartAsync(CancellationToken.None);
