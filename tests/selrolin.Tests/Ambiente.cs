@@ -82,12 +82,14 @@ public static class Ambiente
     }
 
     // Marca os pedidos e itens gravados como validados, e depois aplica as excecoes dadas ("coluna = ...")
-    public static void Validado(string pedidos = "status = 'S'", string itens = "status = 'S'")
+    public static void Validado(string pedidos = null, string itens = null)
     {
         Sql("UPDATE prct_orders SET planopagamentook = 'S', cobrancaok = 'S', rcaok = 'S', filialok = 'S', status = 'S'");
         Sql("UPDATE prct_ordersitem SET estoqueok = 'S', precook = 'S', status = 'S', qtestoquedisp = 100");
-        Sql("UPDATE prct_orders SET " + pedidos);
-        Sql("UPDATE prct_ordersitem SET " + itens);
+        if (pedidos != null)
+            Sql("UPDATE prct_orders SET " + pedidos);
+        if (itens != null)
+            Sql("UPDATE prct_ordersitem SET " + itens);
     }
 
     // Um pedido ja gravado na integracao, com os itens (numitem, qtvendida, qtpromocionada, pvenda)
