@@ -63,7 +63,7 @@ namespace Oracle.ManagedDataAccess.Client
 
         public int ExecuteNonQuery() => Traduz(() => Cria().ExecuteNonQuery());
 
-        // Termina antes de voltar, como o codigo espera (ExecuteReprocessaPedidoTorderex e async void)
+        // Termina antes de voltar: os comandos de uma conexao correm um de cada vez
         public Task<int> ExecuteNonQueryAsync() => Task.FromResult(ExecuteNonQuery());
 
         public OracleDataReader ExecuteReader() => Traduz(() =>

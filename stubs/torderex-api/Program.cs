@@ -4,7 +4,7 @@
 //    (fila lida de --orders arquivo.json no inicio, ou de POST /queue, no formato {"orders": [...]});
 //  - POST/PATCH em qualquer outra rota /api/...: gravado (uma linha impressa com rota e corpo, e lido de
 //    volta em GET /recorded; DELETE /recorded limpa) e respondido 204, ou com o codigo de POST /answer/{codigo}
-//    (a rota de log responde sempre 204);
+//    e o corpo JSON desse POST, se houver (a rota de log responde sempre 204);
 //  - GET /api/monitor/distributor/{chave} e .../configuration: do arquivo --distributors (404 se a chave nao existe).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -15,6 +15,7 @@ var app = builder.Build();
 var pedidos = new ConcurrentQueue<JsonNode>();
 var gravados = new ConcurrentQueue<JsonObject>();
 var resposta = StatusCodes.Status204NoContent;
+var corpoResposta = "";
 var distribuidores = app.Configuration["distributors"] is string arquivoDistribuidores
     ? JsonNode.Parse(File.ReadAllText(arquivoDistribuidores))!.AsObject() : new JsonObject();
 
@@ -54,7 +55,9 @@ app.MapMethods("/api/{**rota}", ["POST", "PATCH"], async (HttpRequest request) =
         ["corpo"] = corpo
     });
     Console.WriteLine($"{request.Method} {request.Path} {corpo}");
-    return Results.StatusCode(request.Path.Value!.EndsWith("/log") ? StatusCodes.Status204NoContent : resposta);
+    if (request.Path.Value!.EndsWith("/log"))
+        return Results.NoContent();
+    return corpoResposta == "" ? Results.StatusCode(resposta) : Results.Content(corpoResposta, "application/json", null, resposta);
 });
 
 app.MapPost("/queue", async (HttpRequest request) =>
@@ -71,9 +74,10 @@ app.MapDelete("/recorded", () =>
     return Results.NoContent();
 });
 
-app.MapPost("/answer/{codigo:int}", (int codigo) =>
+app.MapPost("/answer/{codigo:int}", async (int codigo, HttpRequest request) =>
 {
     resposta = codigo;
+    corpoResposta = await new StreamReader(request.Body).ReadToEndAsync();
     return Results.NoContent();
 });
 

@@ -50,14 +50,20 @@ public static class Ambiente
 
     public static string Valor(string sql) => Linhas(sql).Select(l => Convert.ToString(l[0])).SingleOrDefault();
 
-    public static void Responde(int codigo) => torderex.PostAsync("answer/" + codigo, null).Result.EnsureSuccessStatusCode();
+    // Codigo (e corpo JSON, se dado) com que a Torderex responde os POST
+    public static void Responde(int codigo, string corpo = null) =>
+        torderex.PostAsync("answer/" + codigo, corpo == null ? null : new StringContent(corpo)).Result.EnsureSuccessStatusCode();
 
     public static void Enfileira(string json) => torderex.PostAsync("queue", new StringContent(json)).Result.EnsureSuccessStatusCode();
 
-    // Corpos dos POST/PATCH que chegaram a Torderex numa rota que termina com o dado
-    private static IEnumerable<string> Corpos(string rota) =>
-        JsonNode.Parse(torderex.GetStringAsync("recorded").Result)!.AsArray()
-            .Where(g => g!["rota"]!.GetValue<string>().EndsWith(rota)).Select(g => g!["corpo"]!.GetValue<string>());
+    // POST/PATCH que chegaram a Torderex numa rota que termina com a dada
+    private static IEnumerable<JsonNode> Registros(string rota) =>
+        JsonNode.Parse(torderex.GetStringAsync("recorded").Result)!.AsArray().Where(g => g!["rota"]!.GetValue<string>().EndsWith(rota))!;
+
+    private static IEnumerable<string> Corpos(string rota) => Registros(rota).Select(g => g!["corpo"]!.GetValue<string>());
+
+    // Valores do header x-functions-key desses POST
+    public static List<string> Chaves(string rota) => Registros(rota).Select(g => g!["chave"]!.GetValue<string>()).ToList();
 
     public static List<JsonNode> Gravados(string rota) => Corpos(rota).Select(c => JsonNode.Parse(c)!).ToList();
 

@@ -20,6 +20,24 @@ public class EnviosTests
     }
 
     [Fact]
+    public async Task EnviaClientes_CadaPostLevaAChaveDaConfiguracao()
+    {
+        Ambiente.Limpa();
+        Ambiente.Sql("INSERT INTO prcv_cliente (cod_interno, name, type, document, citycode, statecode, dta_inclusao) VALUES (502, 'Padaria', 2, '456', 1, 'SP', LOCALTIMESTAMP)");
+        Ambiente.Configura("ApiSettings:Key", "chave-clientes");
+        try
+        {
+            await controller.EnviaDadosCliente(null);
+        }
+        finally
+        {
+            Ambiente.Configura("ApiSettings:Key", "chave-gateway");
+        }
+
+        Assert.Equal(new[] { "chave-clientes" }, Ambiente.Chaves("/customer"));
+    }
+
+    [Fact]
     public async Task EnviaDevolucao_EnviaItensEGravaEnvio()
     {
         Ambiente.Limpa();

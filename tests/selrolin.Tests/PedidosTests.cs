@@ -21,6 +21,24 @@ public class PedidosTests
         Assert.Equal("2001", Ambiente.Valor("SELECT numitem FROM prct_orderbrindes WHERE idforcavenda = 'TDX-1001'"));
     }
 
+    // Pedido da Torderex cujo segundo item tem o codigo maior que a coluna numitem: o INSERT desse item falha
+    private const string PedidoComItemLongo = """
+        {"creatorSystemOrderCode": "TDX-LONGO", "vendorCode": "15", "people": {"document": {"document": "1"}},
+         "paymentInformation": {"paymentPlanCode": "30", "paymentMode": "7"},
+         "items": [{"distributorItemNumber": "1001"}, {"distributorItemNumber": "CODIGO-COM-MAIS-DE-VINTE"}]}
+        """;
+
+    [Fact]
+    public async Task BuscaPedido_ItemQueNaoGravaNaoDeixaOPedidoPelaMetade()
+    {
+        Ambiente.Limpa();
+        Ambiente.Enfileira("{\"orders\": [" + PedidoComItemLongo + "]}");
+
+        await controller.BuscaPedidoTorderex(null);
+
+        Assert.Equal("0 0", Ambiente.Valor("SELECT (SELECT count(*) FROM prct_orders) || ' ' || (SELECT count(*) FROM prct_ordersitem)"));
+    }
+
     [Fact]
     public async Task ValidaPedido_MarcaPedidoEItensPelaConsistencia()
     {
@@ -54,6 +72,20 @@ public class PedidosTests
         Assert.Equal("Erro na cobranca", enviados["ORDEM"]["notAuthorizedItems"]![0]!["Description"]!.ToString());
         Assert.Equal("OK S", Ambiente.Valor("SELECT string_agg(idforcavenda || ' ' || autorizado, ',') FROM prct_orders"));
         Assert.Equal("1", Ambiente.Valor("SELECT string_agg(numitem, ',') FROM prct_ordersitem"));
+    }
+
+    [Fact]
+    public async Task EnviaPedido_ReprocessamentoQueFalhaChegaAoChamadorSemPedidoPelaMetade()
+    {
+        Ambiente.Limpa();
+        Ambiente.Pedido("TDX-LONGO", "1", ("1", 1, 1, 5m));
+        Ambiente.Validado(itens: "estoqueok = 'N'");
+        Ambiente.Responde(200, PedidoComItemLongo);
+
+        await controller.EnviaPedidoTorderex(null);
+
+        Assert.Contains("erro enviaPedidoTorderexProblem", Ambiente.Logs());
+        Assert.Equal("0", Ambiente.Valor("SELECT count(*) FROM prct_orders"));
     }
 
     [Fact]

@@ -47,7 +47,7 @@ namespace selrolin.repository{
             }
         }
 
-        public static async void ExecuteReprocessaPedidoTorderex(OracleConnection connection, OrderResponse orderResponse)
+        public static async Task ExecuteReprocessaPedidoTorderex(OracleConnection connection, OrderResponse orderResponse)
         {
             using (OracleCommand command = connection.CreateCommand())
             {
@@ -188,6 +188,7 @@ namespace selrolin.repository{
                     logger.Error($"Erro ao inserir os dados ItemsTorderex: " + JsonConvert.SerializeObject(ex));
 
                     transaction.Rollback();
+                    await removePedido.RemovePedidoTorderex(connection, creatorSystemOrderCode); // Sem o item, o pedido não fica gravado pela metade
                     throw; // Propaga a exceção para que o chamador possa lidar com ela
                 }
             }
@@ -226,6 +227,7 @@ namespace selrolin.repository{
 
                     logger.Error($"Erro ao inserir os dados giftTorderex: " + JsonConvert.SerializeObject(ex));
                     transaction.Rollback();
+                    await removePedido.RemovePedidoTorderex(connection, creatorSystemOrderCode); // Sem o brinde, o pedido não fica gravado pela metade
                     throw; // Propaga a exceção para que o chamador possa lidar com ela
                 }
             }

@@ -14,12 +14,12 @@ public static class ApiClient
     {
         try
         {
-            // Limpar os headers existentes e adicionar o header de autorização
-            httpClient.DefaultRequestHeaders.Clear();
-            httpClient.DefaultRequestHeaders.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
+            // Adicionar o header de autorização na própria requisição (o httpClient é compartilhado)
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
 
             // Fazer a requisição GET
-            using (HttpResponseMessage response = await httpClient.GetAsync(url))
+            using (HttpResponseMessage response = await httpClient.SendAsync(request))
             {
                 response.EnsureSuccessStatusCode();
 

@@ -20,9 +20,6 @@ public static class Polly
 
     public static async Task SendLogAsync(string message, Exception ex = null)
     {
-        httpClient.DefaultRequestHeaders.Clear();
-        httpClient.DefaultRequestHeaders.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKeyMonitor());
-
         var mensagem = "";
         mensagem += message == null ? "{ " : "{\r\n  \"message\": \"" + message + "\"\r\n ";
         mensagem += ex == null ? " }" : ", \"stackTrace\": \"" + JsonConvert.SerializeObject(ex) + "\"}";
@@ -40,7 +37,10 @@ public static class Polly
             }
         }), System.Text.Encoding.UTF8, "application/json");
 
-        var response = await httpClient.PostAsync(ConfigHelper.GetApiUrlLog(), content);
+        // O header da chave vai na própria requisição: o httpClient é compartilhado pelos timers
+        var request = new HttpRequestMessage(HttpMethod.Post, ConfigHelper.GetApiUrlLog()) { Content = content };
+        request.Headers.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKeyMonitor());
+        var response = await httpClient.SendAsync(request);
 
         if (!response.IsSuccessStatusCode)
         {

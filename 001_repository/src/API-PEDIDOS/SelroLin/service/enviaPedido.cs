@@ -18,11 +18,16 @@ namespace selrolin.service
         private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static readonly HttpClient httpClient = new HttpClient();
 
+        // POST com o header da chave na própria requisição: o httpClient é compartilhado pelos timers
+        private static Task<HttpResponseMessage> PostAsync(string url, HttpContent content)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+            request.Headers.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
+            return httpClient.SendAsync(request);
+        }
+
         public static async Task enviaPedidoTorderexProblem(OracleConnection connection)
         {
-            httpClient.DefaultRequestHeaders.Clear();
-            httpClient.DefaultRequestHeaders.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
-
             List<PedidoItem> p1 = await ValidaPedidosTorderex.BuscaDadoC5Torderex(connection);
             var groupedPedidos = p1.GroupBy(p => p.IdForcavenda);
 
@@ -98,7 +103,7 @@ namespace selrolin.service
 
                     HttpResponseMessage response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                     {
-                        return await httpClient.PostAsync(ConfigHelper.GetApiUrlPedido(), content);
+                        return await PostAsync(ConfigHelper.GetApiUrlPedido(), content);
                     }, context);
 
 
@@ -116,7 +121,7 @@ namespace selrolin.service
 
                             await removePedido.RemovePedidoTorderex(connection, grupo.Key);
 
-                            InserePedido.ExecuteReprocessaPedidoTorderex(connection, orderResponse);
+                            await InserePedido.ExecuteReprocessaPedidoTorderex(connection, orderResponse);
 
                         }
 
@@ -155,9 +160,6 @@ namespace selrolin.service
 
         public static async Task enviaPedidoTorderexProblemOrder(OracleConnection connection)
         {
-            httpClient.DefaultRequestHeaders.Clear();
-            httpClient.DefaultRequestHeaders.Add(ConfigHelper.GetApiHeader(), ConfigHelper.GetApiKey());
-
             var p1 = await ValidaPedidosTorderex.BuscaDadoC5TorderexOrder(connection);
 
             List<HttpResponseMessage> responses = new();
@@ -234,7 +236,7 @@ namespace selrolin.service
 
                     HttpResponseMessage response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                     {
-                        return await httpClient.PostAsync(ConfigHelper.GetApiUrlPedido(), content);
+                        return await PostAsync(ConfigHelper.GetApiUrlPedido(), content);
                     }, context);
 
                     if (response.IsSuccessStatusCode)
@@ -250,7 +252,7 @@ namespace selrolin.service
 
                             await removePedido.RemovePedidoTorderex(connection, pedido.IdForcavenda);
 
-                            InserePedido.ExecuteReprocessaPedidoTorderex(connection, orderResponse);
+                            await InserePedido.ExecuteReprocessaPedidoTorderex(connection, orderResponse);
 
                         }
                     }
@@ -308,7 +310,7 @@ namespace selrolin.service
 
                     HttpResponseMessage response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                     {
-                        return await httpClient.PostAsync(ConfigHelper.GetApiUrlPedido(), content);
+                        return await PostAsync(ConfigHelper.GetApiUrlPedido(), content);
                     }, context);
 
                     if (!response.IsSuccessStatusCode)
@@ -516,7 +518,7 @@ namespace selrolin.service
 
                         response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                            {
-                               return await httpClient.PostAsync(ConfigHelper.GetApiUrlPedidoAtualizaStatus(), content);
+                               return await PostAsync(ConfigHelper.GetApiUrlPedidoAtualizaStatus(), content);
                            }, context);
 
                         statusCode = response.IsSuccessStatusCode ? 200 : 400;
@@ -634,7 +636,7 @@ namespace selrolin.service
 
                     HttpResponseMessage response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                     {
-                        return await httpClient.PostAsync(ConfigHelper.GetApiUrlCliente(), content);
+                        return await PostAsync(ConfigHelper.GetApiUrlCliente(), content);
                     }, context);
 
                     if (response.IsSuccessStatusCode)
@@ -712,7 +714,7 @@ namespace selrolin.service
 
                     HttpResponseMessage response = await Polly.combinedPolicy.ExecuteAsync(async ctx =>
                     {
-                        return await httpClient.PostAsync(ConfigHelper.GetApiUrlDevolucao(), content);
+                        return await PostAsync(ConfigHelper.GetApiUrlDevolucao(), content);
                     }, context);
 
                     if (response.IsSuccessStatusCode)
