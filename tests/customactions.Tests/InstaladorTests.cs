@@ -32,9 +32,20 @@ public class InstaladorTests
             cripto.Decrypt((string)config["FunctionKeyMonitor"]), cripto.Decrypt((string)config["FunctionKeyGateway"])));
         Assert.Contains("(SID = consinco_instalacao)", ConexaoGravada(pasta));
         Assert.DoesNotContain("{{", File.ReadAllText(pasta + "IntegradoraConsinco/appsettings.json"));
-        Instalacao.Espera(() => Instalacao.Servicos().Count == 2);
+        Assert.Equal(2, Instalacao.Servicos().Count);
         Assert.Equal("{\"Version\":3}", (string)Instalacao.Gravados("/DIST001/installationStatus").Single()["corpo"]);
         Assert.NotEmpty(Instalacao.Gravados("/DIST001/log"));
+    }
+
+    [Fact]
+    public void CreateWindowsServices_ServicoQueNaoPodeSerCriadoParaAInstalacao()
+    {
+        File.WriteAllLines(Instalacao.EstadoSc, new[] { "Norvia - Integradora Consinco" });
+        BusinessCustomActions.directory = Instalacao.Nova();
+
+        var erro = Assert.Throws<Exception>(() => BusinessCustomActions.CreateWindowsServices());
+
+        Assert.Equal("Não foi possível criar o serviço Norvia - Integradora Consinco.", erro.Message);
     }
 
     [Fact]

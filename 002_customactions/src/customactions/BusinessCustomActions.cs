@@ -382,6 +382,9 @@ namespace tortador.distributor.installer.consinco.customactions
                 ProcessStart.StartInfo.CreateNoWindow = true;
                 ProcessStart.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ProcessStart.Start();
+                ProcessStart.WaitForExit();
+                if (ProcessStart.ExitCode != 0)
+                    throw new Exception(string.Format(Resources.ERROR_CREATE_WINDOWS_SERVICE, "Norvia - Monitor Consinco"));
 
                 ProcessStart = new Process();
                 ProcessStart.StartInfo.FileName = @"sc.exe";
@@ -389,6 +392,9 @@ namespace tortador.distributor.installer.consinco.customactions
                 ProcessStart.StartInfo.CreateNoWindow = true;
                 ProcessStart.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 ProcessStart.Start();
+                ProcessStart.WaitForExit();
+                if (ProcessStart.ExitCode != 0)
+                    throw new Exception(string.Format(Resources.ERROR_CREATE_WINDOWS_SERVICE, "Norvia - Integradora Consinco"));
             }
             catch (Exception ex)
             {
@@ -694,10 +700,10 @@ namespace tortador.distributor.installer.consinco.customactions
                 SecurityIdentifier networkService = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
 
                 DirectorySecurity dSecurity = Directory.GetAccessControl(directory);
-                dSecurity.AddAccessRule(new FileSystemAccessRule(localService, FileSystemRights.Modify, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-                dSecurity.AddAccessRule(new FileSystemAccessRule(localService, FileSystemRights.Modify, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-                dSecurity.AddAccessRule(new FileSystemAccessRule(networkService, FileSystemRights.Modify, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-                dSecurity.AddAccessRule(new FileSystemAccessRule(networkService, FileSystemRights.Modify, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(localService, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(localService, FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(networkService, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(networkService, FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
 
                 Directory.SetAccessControl(directory, dSecurity);
             }

@@ -14,5 +14,6 @@ namespace tortador.distributor.installer.consinco.customactions
         public const string ERROR_CONECTION_STRING = "Não foi possível conectar ao banco de dados. Erro: {0}";
         public const string ERROR_DATABASE_PRIVILEGES = "O usuário do banco de dados não tem as permissões necessárias:";
         public const string ERROR_EXECUTE_SCRIPTS_IN_DATABASE = "Erro ao executar os scripts no banco de dados.";
+        public const string ERROR_CREATE_WINDOWS_SERVICE = "Não foi possível criar o serviço {0}.";
     }
 }
