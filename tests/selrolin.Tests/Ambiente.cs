@@ -58,7 +58,7 @@ public static class Ambiente
 
     // POST/PATCH que chegaram a Torderex numa rota que termina com a dada
     private static IEnumerable<JsonNode> Registros(string rota) =>
-        JsonNode.Parse(torderex.GetStringAsync("recorded").Result)!.AsArray().Where(g => g!["rota"]!.GetValue<string>().EndsWith(rota))!;
+        JsonNode.Parse(torderex.GetStringAsync("recorded").Result)!.AsArray().Where(g => g!["rota"]!.GetValue<string>().EndsWith(rota));
 
     private static IEnumerable<string> Corpos(string rota) => Registros(rota).Select(g => g!["corpo"]!.GetValue<string>());
 
