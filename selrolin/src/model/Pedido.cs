@@ -7,7 +7,7 @@ namespace selrolin.model
         public string NumItem { get; set; }
         public string CodAuxiliar { get; set; }
         public string IdForcavenda { get; set; }
-        public string EsToqueok { get; set; }
+        public string EstoqueOk { get; set; }
         public string PrecoOk { get; set; }
         public string Status { get; set; }
         public decimal QtestoqueDisp { get; set; }

@@ -109,7 +109,7 @@ namespace selrolin.repository
                                 NumItem = dr.GetString(1),
                                 CodAuxiliar = dr.GetString(2),
                                 IdForcavenda = dr.GetString(3),
-                                EsToqueok = dr.GetString(4),
+                                EstoqueOk = dr.GetString(4),
                                 PrecoOk = dr.GetString(5),
                                 Status = dr.GetString(6),
                                 QtestoqueDisp = dr.GetDecimal(8),
@@ -168,8 +168,8 @@ namespace selrolin.repository
                                 IdForcavenda = dr.GetString(0),
                                 planopagamentook = dr.GetString(1),
                                 cobrancaok = dr.GetString(2),
-                                rcaok = dr.GetString(3).ToString(),
-                                filialok = dr.GetString(4).ToString()
+                                rcaok = dr.GetString(3),
+                                filialok = dr.GetString(4)
 
 
                             };
@@ -360,10 +360,8 @@ namespace selrolin.repository
 
                 using (OracleCommand command = connection.CreateCommand())
                 {
-                    string myselect = "select t.* from " + ConfigHelper.GetApiPrefix() + "prcv_ordersitem t " +
+                    command.CommandText = "select t.* from " + ConfigHelper.GetApiPrefix() + "prcv_ordersitem t " +
                            "where t.idforcavenda = :idForcaVenda";
-
-                    command.CommandText = myselect;
                     command.Parameters.Add("idForcaVenda", OracleDbType.Varchar2).Value = idForcaVenda;
 
                     using (OracleDataReader dr = command.ExecuteReader())
@@ -411,9 +409,7 @@ namespace selrolin.repository
 
                 using (OracleCommand command = connection.CreateCommand())
                 {
-                    string myselect = "SELECT * FROM " + ConfigHelper.GetApiPrefix() + "prcv_ordersitembrinde Z WHERE Z.idforcavenda = :idForcaVenda";
-
-                    command.CommandText = myselect;
+                    command.CommandText = "SELECT * FROM " + ConfigHelper.GetApiPrefix() + "prcv_ordersitembrinde Z WHERE Z.idforcavenda = :idForcaVenda";
                     command.Parameters.Add("idForcaVenda", OracleDbType.Varchar2).Value = idForcaVenda;
 
                     using (OracleDataReader dr = command.ExecuteReader())
@@ -460,9 +456,7 @@ namespace selrolin.repository
 
                 using (OracleCommand command = connection.CreateCommand())
                 {
-                    string myselect = "SELECT * FROM " + ConfigHelper.GetApiPrefix() + "prct_orders_canais j where j.nro_pedvenda = :nroPedvenda";
-
-                    command.CommandText = myselect;
+                    command.CommandText = "SELECT * FROM " + ConfigHelper.GetApiPrefix() + "prct_orders_canais j where j.nro_pedvenda = :nroPedvenda";
                     command.Parameters.Add("nroPedvenda", OracleDbType.Varchar2).Value = nroPedvenda;
 
                     using (OracleDataReader dr = command.ExecuteReader())
@@ -488,7 +482,7 @@ namespace selrolin.repository
             catch (Exception ex)
             {
                 await service.Polly.SendLogAsync($"pedido: {nroPedvenda ?? "0"}", ex);
-                logger.Error("Erro ao executar a consulta BuscaDadBuscaCanaisFaturamentooC5Torderex: " + JsonConvert.SerializeObject(ex));
+                logger.Error("Erro ao executar a consulta BuscaCanaisFaturamento: " + JsonConvert.SerializeObject(ex));
                 return null;
             }
 

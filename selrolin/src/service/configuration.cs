@@ -127,8 +127,7 @@ public static class ConfigHelper
     public static int timerVerificaMonitor()
     {
         //verifica o monitor
-        var temp = int.TryParse(configuration["timerSettings:VerificaMonitor"], out var value);
-        return temp == false ? 300 : value;
+        return int.TryParse(configuration["timerSettings:VerificaMonitor"], out var value) ? value : 300;
     }
 
     public static List<int> GetSegmentosFV()

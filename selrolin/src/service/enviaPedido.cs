@@ -28,8 +28,8 @@ namespace selrolin.service
 
         public static async Task enviaPedidoTorderexProblem(OracleConnection connection)
         {
-            List<PedidoItem> p1 = await ValidaPedidosTorderex.BuscaDadoC5Torderex(connection);
-            var groupedPedidos = p1.GroupBy(p => p.IdForcavenda);
+            List<PedidoItem> pedidos = await ValidaPedidosTorderex.BuscaDadoC5Torderex(connection);
+            var groupedPedidos = pedidos.GroupBy(p => p.IdForcavenda);
 
             List<HttpResponseMessage> responses = new();
 
@@ -68,7 +68,7 @@ namespace selrolin.service
                             });
                         }
 
-                        if (pedido.EsToqueok == "N")
+                        if (pedido.EstoqueOk == "N")
                         {
                             notAuthorizedItemList.Add(new
                             {
@@ -92,8 +92,8 @@ namespace selrolin.service
 
 
 
-                    string itemSQL = JsonConvert.SerializeObject(payload);
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    string json = JsonConvert.SerializeObject(payload);
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
 
                     var context = new global::Polly.Context();
@@ -160,14 +160,14 @@ namespace selrolin.service
 
         public static async Task enviaPedidoTorderexProblemOrder(OracleConnection connection)
         {
-            var p1 = await ValidaPedidosTorderex.BuscaDadoC5TorderexOrder(connection);
+            var pedidos = await ValidaPedidosTorderex.BuscaDadoC5TorderexOrder(connection);
 
             List<HttpResponseMessage> responses = new();
 
             try
 
             {
-                foreach (var pedido in p1)
+                foreach (var pedido in pedidos)
                 {
 
                     Object? itensPedido = null;
@@ -225,9 +225,9 @@ namespace selrolin.service
                         itensPedido = null;
                     }
 
-                    string itemSQL = JsonConvert.SerializeObject(itensPedido);
+                    string json = JsonConvert.SerializeObject(itensPedido);
 
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     var context = new global::Polly.Context();
                     context["OrderCode"] = pedido.IdForcavenda;
@@ -285,13 +285,13 @@ namespace selrolin.service
 
         public static async Task enviaPedidoTorderexOk(OracleConnection connection)
         {
-            var p1 = await ValidaPedidosTorderex.BuscaDadoC5TorderexOk(connection);
+            var pedidos = await ValidaPedidosTorderex.BuscaDadoC5TorderexOk(connection);
 
             List<HttpResponseMessage> responses = new();
 
             try
             {
-                foreach (var pedido in p1)
+                foreach (var pedido in pedidos)
                 {
 
                     var itensPedido = new
@@ -300,8 +300,8 @@ namespace selrolin.service
                         status = 1
                     };
 
-                    string itemSQL = JsonConvert.SerializeObject(itensPedido);
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    string json = JsonConvert.SerializeObject(itensPedido);
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     var context = new global::Polly.Context();
                     context["OrderCode"] = pedido.IdForcavenda;
@@ -316,7 +316,7 @@ namespace selrolin.service
                     if (!response.IsSuccessStatusCode)
                     {
                         await removePedido.RemovePedidoTorderex(connection, pedido.IdForcavenda);
-                    };
+                    }
 
                     // Adicione a resposta à lista para descarte posterior
                     responses.Add(response);
@@ -345,7 +345,7 @@ namespace selrolin.service
 
             await atualizaPedido.torderexGift(connection);
 
-            var p1 = await ValidaPedidosTorderex.BuscaPedidoTorderexStatus(connection);
+            var pedidos = await ValidaPedidosTorderex.BuscaPedidoTorderexStatus(connection);
 
 
             List<HttpResponseMessage> responses = new();
@@ -358,11 +358,11 @@ namespace selrolin.service
             try
             {
 
-                foreach (var pedido in p1)
+                foreach (var pedido in pedidos)
                 {
 
                     string businessGroupCode = pedido.businessGroupExternalCode ?? "";
-                    int? LineBusiness = pedido.businessLine ?? 0;
+                    int? businessLine = pedido.businessLine ?? 0;
                     var itensPedidoC = await ValidaPedidosTorderex.BuscaItemPedidoTorderexStatus(connection, pedido.creatorSystemOrderCode);
 
                     List<Object> itensPedidoStatus = new List<object>();
@@ -468,7 +468,7 @@ namespace selrolin.service
                         {
                             name = pedido.name,
                             businessGroupCode = businessGroupCode,
-                            businessLine = LineBusiness,
+                            businessLine = businessLine,
                             document = new
                             {
                                 type = pedido.type,
@@ -501,9 +501,9 @@ namespace selrolin.service
 
                     };
 
-                    string itemSQL = JsonConvert.SerializeObject(itensPedido);
+                    string json = JsonConvert.SerializeObject(itensPedido);
 
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     var context = new global::Polly.Context();
                     context["OrderCode"] = pedido.creatorSystemOrderCode;
@@ -625,9 +625,9 @@ namespace selrolin.service
                         }
                     };
 
-                    string itemSQL = JsonConvert.SerializeObject(itensCliente);
+                    string json = JsonConvert.SerializeObject(itensCliente);
 
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     var context = new global::Polly.Context();
                     context["OrderCode"] = cliente.codInterno;
@@ -703,9 +703,9 @@ namespace selrolin.service
 
                     };
 
-                    string itemSQL = JsonConvert.SerializeObject(itensPedido);
+                    string json = JsonConvert.SerializeObject(itensPedido);
 
-                    HttpContent content = new StringContent(itemSQL, System.Text.Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                     var context = new global::Polly.Context();
                     context["OrderCode"] = devolucao.creatorSystemOrderCode;

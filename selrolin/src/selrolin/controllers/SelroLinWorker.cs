@@ -229,13 +229,13 @@ namespace zalrodex
 
         public override async Task StopAsync(CancellationToken stoppingToken)
         {
-            _ = (_timerVerificaMonitor?.Change(-1, 0));
-            _ = (_timerValidaPedidoTorderex?.Change(-1, 0));
-            _ = (_timerEnviaPedidoTorderex?.Change(-1, 0));
-            _ = (_timerBuscaPedidoTorderex?.Change(-1, 0));
-            _ = (_timerEnviaDadosStatusPedidoTorderex?.Change(-1, 0));
-            _ = (_timerEnviaDadosCliente?.Change(-1, 0));
-            _ = (_timerEnviaDevolucao?.Change(-1, 0));
+            _ = _timerVerificaMonitor?.Change(Timeout.Infinite, 0);
+            _ = _timerValidaPedidoTorderex?.Change(Timeout.Infinite, 0);
+            _ = _timerEnviaPedidoTorderex?.Change(Timeout.Infinite, 0);
+            _ = _timerBuscaPedidoTorderex?.Change(Timeout.Infinite, 0);
+            _ = _timerEnviaDadosStatusPedidoTorderex?.Change(Timeout.Infinite, 0);
+            _ = _timerEnviaDadosCliente?.Change(Timeout.Infinite, 0);
+            _ = _timerEnviaDevolucao?.Change(Timeout.Infinite, 0);
 
             await base.StopAsync(stoppingToken);
         }
