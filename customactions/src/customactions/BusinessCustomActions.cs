@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using System.IO.Compression;
 
 using tortador.distributor.installer.consinco.customactions.Model;
+using tortador.distributor.monitor.business.cache;
 
 namespace tortador.distributor.installer.consinco.customactions
 {
@@ -59,8 +60,8 @@ namespace tortador.distributor.installer.consinco.customactions
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string route = string.Format("monitor/distributor/{0}/log", keyDistributor);
-                string endpoint = @"https://gatewaymonitor.example/api/" + route;
+                string route = string.Format(SettingsConstants.API_POST_LOG, keyDistributor);
+                string endpoint = SettingsConstants.URL_INSTALLER_API + route;
                 string json = JsonConvert.SerializeObject(new LogModel(1, code, mensagem));
                 using (var httpClient = new HttpClient())
                 {
@@ -78,7 +79,7 @@ namespace tortador.distributor.installer.consinco.customactions
             }
             catch (Exception ex)
             {
-                LogFile("ERROR_INSTALL_ERROR", "[" + ex.Message + "] " + ex.StackTrace); ;
+                LogFile("ERROR_INSTALL_ERROR", "[" + ex.Message + "] " + ex.StackTrace);
             }
         }
 
@@ -121,8 +122,8 @@ namespace tortador.distributor.installer.consinco.customactions
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string route = string.Format("monitor/distributor/{0}/configuration", keyDistributor);
-                string url = @"https://gatewaymonitor.example/api/" + route;
+                string route = string.Format(SettingsConstants.API_GET_CONFIGURATION, keyDistributor);
+                string url = SettingsConstants.URL_INSTALLER_API + route;
 
                 using (var httpClient = new HttpClient())
                 {
@@ -156,8 +157,8 @@ namespace tortador.distributor.installer.consinco.customactions
             }
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            string route = string.Format("monitor/distributor/{0}", keyDistributor);
-            string endpoint = @"https://gatewaymonitor.example/api/" + route;
+            string route = string.Format(SettingsConstants.API_GET_DISTRIBUTOR, keyDistributor);
+            string endpoint = SettingsConstants.URL_INSTALLER_API + route;
 
             using (var httpClient = new HttpClient())
             {
@@ -175,14 +176,14 @@ namespace tortador.distributor.installer.consinco.customactions
                 }
             }
 
-            string json = File.ReadAllText(directory + @"MonitorService\" + ".config");
+            string json = File.ReadAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG);
             LocalConfig local= JsonConvert.DeserializeObject<LocalConfig>(json);
             version = local.Version;
 
             local.DistributorCode = keyDistributor;
             local.WorkFolder = directory.Replace(@"\", @"\\");
             local.ServiceName = "Norvia - Integradora Consinco";
-            local.ApiMonitor = "https://gatewaymonitor.example/api/";
+            local.ApiMonitor = SettingsConstants.URL_INSTALLER_API;
             
             local.FunctionKeyMonitor = cryptographyBusiness.Encrypt(distributorConfig.monitorFunctionKey);
             local.FunctionKeyGateway = cryptographyBusiness.Encrypt(distributorConfig.gatewayFunctionKey);
@@ -194,10 +195,10 @@ namespace tortador.distributor.installer.consinco.customactions
 
 
             json = JsonConvert.SerializeObject(local, Formatting.Indented);
-            File.WriteAllText(directory + @"MonitorService\" + ".config", json);
+            File.WriteAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG, json);
 
-            json = File.ReadAllText(directory + @"MonitorService\" + ".config");
-            if (!(json.Contains(keyDistributor) && json.Contains("Norvia - Integradora Consinco") && json.Contains("https://gatewaymonitor.example/api/") && json.Contains(cryptographyBusiness.Encrypt(distributorConfig.gatewayFunctionKey)) && json.Contains(cryptographyBusiness.Encrypt(distributorConfig.monitorFunctionKey)) && json.Contains(distributorConfig.gatewayURL)))
+            json = File.ReadAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG);
+            if (!(json.Contains(keyDistributor) && json.Contains("Norvia - Integradora Consinco") && json.Contains(SettingsConstants.URL_INSTALLER_API) && json.Contains(cryptographyBusiness.Encrypt(distributorConfig.gatewayFunctionKey)) && json.Contains(cryptographyBusiness.Encrypt(distributorConfig.monitorFunctionKey)) && json.Contains(distributorConfig.gatewayURL)))
             {
                 throw new Exception(string.Format(Resources.ERRO_SALVE_MONITOR_CONFIG, keyDistributor));
             }
@@ -259,11 +260,11 @@ namespace tortador.distributor.installer.consinco.customactions
                 }
                 else
                 {
-                    string txt = File.ReadAllText(directory + @"MonitorService\" + ".config");
+                    string txt = File.ReadAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG);
                     txt = txt.Replace("{{ConectionString}}", cryptographyBusiness.Encrypt(stringConexaoBD));
-                    File.WriteAllText(directory + @"MonitorService\" + ".config", txt);
+                    File.WriteAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG, txt);
 
-                    txt = File.ReadAllText(directory + @"MonitorService\" + ".config");
+                    txt = File.ReadAllText(directory + SettingsConstants.MONITOR_SERVICE_PATH + SettingsConstants.FILE_MONITOR_CONFIG);
                     if (!txt.Contains(cryptographyBusiness.Encrypt(stringConexaoBD)))
                     {
                         throw new Exception(string.Format(Resources.ERRO_SALVE_MONITOR_CONFIG, keyDistributor));
@@ -375,8 +376,6 @@ namespace tortador.distributor.installer.consinco.customactions
             {
                 //Criar serviço
                 Process ProcessStart = new Process();
-
-                ProcessStart = new Process();
                 ProcessStart.StartInfo.FileName = @"sc.exe";
                 ProcessStart.StartInfo.Arguments = string.Format(@"create ""{0}"" binpath= ""{1}"" start= auto", "Norvia - Monitor Consinco", directory + @"MonitorService\tortador.distributor.monitor.service.exe");
                 ProcessStart.StartInfo.CreateNoWindow = true;
@@ -410,7 +409,7 @@ namespace tortador.distributor.installer.consinco.customactions
             try
             {
                 //Remover serviço
-                Process ProcessStart = new Process();
+                Process ProcessStart;
 
                 if (ExistsWindowsServices("Norvia - Monitor Consinco"))
                 {
@@ -548,7 +547,7 @@ namespace tortador.distributor.installer.consinco.customactions
         }
 
         /// <summary>
-        /// Função para acionar o procedimento que torderex a tabela no banco
+        /// Função para acionar o script que valida e cria as tabelas no banco
         /// </summary>
         public static bool Database(string stringConexao, out string mensagem, bool execute = false, bool Privileges = false)
         {
@@ -572,20 +571,20 @@ namespace tortador.distributor.installer.consinco.customactions
                 {
                     StringBuilder logStandardError = new StringBuilder();
                     StringBuilder logOutput = new StringBuilder();
-                    processResult.ErrorDataReceived += new DataReceivedEventHandler((sender, errorLine) =>
+                    processResult.ErrorDataReceived += (sender, errorLine) =>
                     {
                         if (errorLine.Data != null)
                         {
                             logStandardError.AppendLine(errorLine.Data);
                         }
-                    });
-                    processResult.OutputDataReceived += new DataReceivedEventHandler((sender, outputLine) =>
+                    };
+                    processResult.OutputDataReceived += (sender, outputLine) =>
                     {
                         if (outputLine.Data != null)
                         {
                             logOutput.AppendLine(outputLine.Data);
                         }
-                    });
+                    };
                     processResult.BeginErrorReadLine();
                     processResult.BeginOutputReadLine();
                     processResult.WaitForExit();
@@ -617,17 +616,17 @@ namespace tortador.distributor.installer.consinco.customactions
         /// </summary>
         public static void SetConfiguration()
         {
-            string txt = File.ReadAllText(directory + @"IntegradoraConsinco\" + "appsettings.json");
+            string txt = File.ReadAllText(directory + SettingsConstants.DISTRIBUTOR_CONSINCO_SERVICE_PATH + SettingsConstants.FILE_SERVICE_CONSINCO_CONFIG);
             txt = txt.Replace("{{FunctionKeyGateway}}", cryptographyBusiness.Encrypt(distributorConfig.gatewayFunctionKey));
             txt = txt.Replace("{{ApiGateway}}", distributorConfig.gatewayURL);
             txt = txt.Replace("{{FunctionKeyMonitor}}", cryptographyBusiness.Encrypt(distributorConfig.monitorFunctionKey));
-            txt = txt.Replace("{{ApiMonitor}}", "https://gatewaymonitor.example/api/");
+            txt = txt.Replace("{{ApiMonitor}}", SettingsConstants.URL_INSTALLER_API);
             txt = txt.Replace("{{ConectionString}}", cryptographyBusiness.Encrypt(stringConexaoBD));
             txt = txt.Replace("{{DistributorCode}}", keyDistributor);
             txt = txt.Replace("{{Schema}}", schemaDatabase);
-            File.WriteAllText(directory + @"IntegradoraConsinco\" + "appsettings.json", txt);
+            File.WriteAllText(directory + SettingsConstants.DISTRIBUTOR_CONSINCO_SERVICE_PATH + SettingsConstants.FILE_SERVICE_CONSINCO_CONFIG, txt);
 
-            txt = File.ReadAllText(directory + @"IntegradoraConsinco\" + "appsettings.json");
+            txt = File.ReadAllText(directory + SettingsConstants.DISTRIBUTOR_CONSINCO_SERVICE_PATH + SettingsConstants.FILE_SERVICE_CONSINCO_CONFIG);
             if (!(txt.Contains(cryptographyBusiness.Encrypt(distributorConfig.gatewayFunctionKey)) && txt.Contains(distributorConfig.gatewayURL)))
             {
                 throw new Exception(string.Format(Resources.ERRO_SALVE_SERVICE_CONFIG, keyDistributor));
@@ -640,7 +639,7 @@ namespace tortador.distributor.installer.consinco.customactions
 
             if (File.Exists(zipPath))
             {
-                ZipFile.ExtractToDirectory(zipPath, directory + @"IntegradoraConsinco\");
+                ZipFile.ExtractToDirectory(zipPath, directory + SettingsConstants.DISTRIBUTOR_CONSINCO_SERVICE_PATH);
                 File.Delete(zipPath); 
             }
             else
@@ -671,7 +670,7 @@ namespace tortador.distributor.installer.consinco.customactions
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.Add("x-functions-key", distributorConfig.monitorFunctionKey);
-                HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("PATCH"), "https://gatewaymonitor.example/api/" + string.Format("monitor/distributor/{0}/installationStatus", keyDistributor))
+                HttpRequestMessage request = new HttpRequestMessage(new HttpMethod("PATCH"), SettingsConstants.URL_INSTALLER_API + string.Format(SettingsConstants.API_PATCH_VERSION, keyDistributor))
                 {
                     Content = new StringContent(json, Encoding.UTF8, "application/json")
                 };

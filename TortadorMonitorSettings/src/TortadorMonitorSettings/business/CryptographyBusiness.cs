@@ -53,7 +53,7 @@ namespace tortador.distributor.monitor.business
 
         using (Aes aesAlg = Aes.Create())
         {
-          aesAlg.Key = this.key; ;
+          aesAlg.Key = this.key;
           aesAlg.IV = this.iv;
 
           ICryptoTransform decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
