@@ -7,7 +7,7 @@ using tortador.distributor.monitor.business;
 
 namespace customactions.Tests;
 
-// C1 leitura e C2 atualizacao das configuracoes (pastas da instalacao ao lado da pasta dos testes), C3 criptografia
+// Leitura e atualizacao das configuracoes (pastas da instalacao ao lado da pasta dos testes) e criptografia
 public class ConfiguracoesTests
 {
     private static readonly string Raiz = Instalacao.Base + "../";

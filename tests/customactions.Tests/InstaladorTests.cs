@@ -7,7 +7,7 @@ using tortador.distributor.installer.consinco.customactions;
 
 namespace customactions.Tests;
 
-// B1 instalacao, B2 desinstalacao, B3 logs, e as validacoes de chave e de banco em que a instalacao se apoia
+// Instalacao, desinstalacao, logs e as validacoes de chave e de banco em que a instalacao se apoia
 public class InstaladorTests
 {
     private static readonly tortador.distributor.monitor.business.CryptographyBusiness cripto = BusinessCustomActions.cryptographyBusiness;

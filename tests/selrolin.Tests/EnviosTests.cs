@@ -2,7 +2,7 @@ using selrolin.controllers;
 
 namespace selrolin.Tests;
 
-// A6 clientes e A7 devolucoes
+// Envio de clientes e de devolucoes
 public class EnviosTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using selrolin.controllers;
 
 namespace selrolin.Tests;
 
-// A2 busca, A3 validacao e A4 envio da autorizacao dos pedidos
+// Busca, validacao e envio da autorizacao dos pedidos
 public class PedidosTests
 {
     private static Dictionary<string, System.Text.Json.Nodes.JsonNode> Autorizacoes() =>

@@ -5,7 +5,7 @@ using zalrodex;
 
 namespace selrolin.Tests;
 
-// A1 inicio do worker, A8 monitor, A9 configuracao criptografada, A10 erros e novas tentativas
+// Inicio do worker, monitor, configuracao criptografada, erros e novas tentativas
 public class ServicoTests
 {
     [Fact]

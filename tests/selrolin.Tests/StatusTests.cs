@@ -2,7 +2,7 @@ using selrolin.controllers;
 
 namespace selrolin.Tests;
 
-// A5 envio do status dos pedidos faturados no ERP
+// Envio do status dos pedidos faturados no ERP
 public class StatusTests
 {
     private static void StatusNoErp(string id, string status, string origem = "VENDA", int segmento = 1, int erp = 1) =>
