@@ -22,9 +22,9 @@ namespace selrolin.service
             {
                 if (dateControl is null || dateControl.Value.AddMinutes(5) < DateTime.Now)
                 {
-                    var programFilesPath = "tortador.distributor.monitor.service.exe";
+                    var monitorFile = "tortador.distributor.monitor.service.exe";
                     var parentDir = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)?.FullName;
-                    var monitorPath = Path.Combine(Directory.GetParent(parentDir!)?.FullName, "MonitorService", programFilesPath);
+                    var monitorPath = Path.Combine(Directory.GetParent(parentDir!)?.FullName, "MonitorService", monitorFile);
 
                     if (File.Exists(monitorPath))
                     {

@@ -89,9 +89,9 @@ namespace selrolin.tools
 
             public Criptografia()
             {
-                string keys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\");
-                GenerateKey(keys);
-                GenerateIv(keys);
+                string pathFiles = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\");
+                GenerateKey(pathFiles);
+                GenerateIv(pathFiles);
             }
 
             public string Encrypt(string text)
