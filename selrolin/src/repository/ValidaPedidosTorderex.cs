@@ -297,7 +297,7 @@ namespace selrolin.repository
 
                                 name = !dr.IsDBNull(0) ? dr.GetString(0) : null,
                                 businessGroupExternalCode = !dr.IsDBNull(1) ? dr.GetString(1) : null,
-                                businessLine = dr.IsDBNull(2) ? (int?)null : dr.GetInt32(2),
+                                businessLine = dr.IsDBNull(2) ? null : dr.GetInt32(2),
                                 type = !dr.IsDBNull(3) ? dr.GetInt64(3).ToString() : null,
                                 document = !dr.IsDBNull(4) ? dr.GetString(4) : null,
                                 adress = !dr.IsDBNull(5) ? dr.GetString(5) : null,
@@ -552,7 +552,7 @@ namespace selrolin.repository
                                 codInterno = dr.GetInt64(0).ToString(),
                                 name = dr.GetString(1),
                                 businessGroupExternalCode = !dr.IsDBNull(2) ? dr.GetString(2) : null,
-                                businessLine = dr.IsDBNull(3) ? (int?)null : dr.GetInt32(3),
+                                businessLine = dr.IsDBNull(3) ? null : dr.GetInt32(3),
                                 type = dr.GetInt32(4),
                                 document = dr.GetString(5),
                                 address = !dr.IsDBNull(6) ? dr.GetString(6) : null,
