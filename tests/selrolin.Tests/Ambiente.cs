@@ -67,6 +67,9 @@ public static class Ambiente
 
     public static List<JsonNode> Gravados(string rota) => Corpos(rota).Select(c => JsonNode.Parse(c)!).ToList();
 
+    // Rotas de todos os POST/PATCH, na ordem em que chegaram
+    public static List<string> Rotas() => Registros("").Select(g => g!["rota"]!.GetValue<string>()).ToList();
+
     public static string Logs() => string.Join("\n", Corpos("/log"));
 
     private static string ArquivoConfiguracao => Path.Combine(AppContext.BaseDirectory, "appsettings.json");

@@ -116,12 +116,12 @@ public class PedidosTests
 
         await controller.EnviaPedidoTorderex(null);
 
-        var descricoes = Autorizacoes().ToDictionary(p => p.Key, p => p.Value["notAuthorizedItems"]![0]!["Description"]!.ToString());
+        var motivos = Autorizacoes().ToDictionary(p => p.Key, p => $"{p.Value["notAuthorizedItems"]![0]!["Code"]}|{p.Value["notAuthorizedItems"]![0]!["Description"]}");
         Assert.Equal(new Dictionary<string, string>
         {
-            ["PLANO"] = "Erro no plano de pagamento", ["COBRANCA"] = "Erro na cobranca",
-            ["VENDEDOR"] = "Erro no codigo do vendedor", ["FILIAL"] = "Erro no codigo de filial"
-        }, descricoes);
+            ["PLANO"] = "ERROR_PAYMENT_INFORMATION|Erro no plano de pagamento", ["COBRANCA"] = "ERROR_PAYMENT_INFORMATION|Erro na cobranca",
+            ["VENDEDOR"] = "ERROR_VENDOR_CODE|Erro no codigo do vendedor", ["FILIAL"] = "ERROR_COMPANY_CODE|Erro no codigo de filial"
+        }, motivos);
         Assert.Equal("0", Ambiente.Valor("SELECT count(*) FROM prct_orders"));
     }
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json.Nodes;
 using selrolin.controllers;
 using selrolin.tools;
 using zalrodex;
@@ -87,6 +88,12 @@ public class ServicoTests
         Assert.Equal("chave-gateway", EncryptedSettings.FunctionKey());
         Assert.NotEqual("chave-gateway", Ambiente.Configuracao("ApiSettings:Key"));
         Assert.Equal("chave-gateway", EncryptedSettings.FunctionKey());
+
+        // chave pura que tambem e base64 valido: nao decifra e e criptografada como as outras
+        Ambiente.Configura("ApiSettings:Key", "AbCdEfGh12345678");
+        Assert.Equal("AbCdEfGh12345678", EncryptedSettings.FunctionKey());
+        Assert.Equal("AbCdEfGh12345678", EncryptedSettings.FunctionKey());
+        Ambiente.Configura("ApiSettings:Key", "chave-gateway");
     }
 
     [Fact]
@@ -101,6 +108,8 @@ public class ServicoTests
 
         Assert.Single(Ambiente.Gravados("/orderAuthorization"));
         Assert.Matches("R4.*enviaPedidoTorderexOk", Ambiente.Logs());
+        // a mensagem com o contexto serializado (com aspas) chega ao monitor como JSON valido
+        Assert.Matches("R4.*enviaPedidoTorderexOk", JsonNode.Parse(Ambiente.Gravados("/log").Single()["_lstItnesIntegracao"]![0]!["_jsonIntegracao"]!.ToString())!["message"]!.ToString());
         Assert.Equal("0", Ambiente.Valor("SELECT count(*) FROM prct_orders"));
     }
 
@@ -116,5 +125,7 @@ public class ServicoTests
 
         Assert.Equal(1 + 2, Ambiente.Gravados("/orderAuthorization").Count);
         Assert.Matches("R5.*enviaPedidoTorderexOk", Ambiente.Logs());
+        // o log vem depois da ultima tentativa
+        Assert.EndsWith("/log", Ambiente.Rotas().Last());
     }
 }

@@ -19,7 +19,7 @@ namespace selrolin.repository{
                 {
                     command.CommandText = "SELECT * FROM " + ConfigHelper.GetApiPrefix() + "PRCT_ORDERS"; 
 
-                    OracleDataReader reader = command.ExecuteReader();
+                    using OracleDataReader reader = command.ExecuteReader();
 
                     foreach (OrderResponse order in rootResponse.Orders)
                     {

@@ -179,7 +179,7 @@ namespace selrolin.service
                             status = 2,
                             notAuthorizedItems = new[]
                                 {
-                                new { Code = "ERROR_PAYMENT_INFORMATION ", Description = "Erro no plano de pagamento" }
+                                new { Code = "ERROR_PAYMENT_INFORMATION", Description = "Erro no plano de pagamento" }
                                 }
                         };
 
@@ -192,7 +192,7 @@ namespace selrolin.service
                             status = 2,
                             notAuthorizedItems = new[]
                                 {
-                                new { Code = "ERROR_PAYMENT_INFORMATION ", Description = "Erro na cobranca" }
+                                new { Code = "ERROR_PAYMENT_INFORMATION", Description = "Erro na cobranca" }
                                 }
                         };
                     }
@@ -204,7 +204,7 @@ namespace selrolin.service
                             status = 2,
                             notAuthorizedItems = new[]
                                 {
-                                new { Code = "ERROR_VENDOR_CODE ", Description = "Erro no codigo do vendedor" }
+                                new { Code = "ERROR_VENDOR_CODE", Description = "Erro no codigo do vendedor" }
                                 }
                         };
                     }
@@ -216,7 +216,7 @@ namespace selrolin.service
                             status = 2,
                             notAuthorizedItems = new[]
                                 {
-                                new { Code = "ERROR_COMPANY_CODE  ", Description = "Erro no codigo de filial" }
+                                new { Code = "ERROR_COMPANY_CODE", Description = "Erro no codigo de filial" }
                                 }
                         };
                     }

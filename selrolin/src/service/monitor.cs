@@ -44,7 +44,7 @@ namespace selrolin.service
                                 Write-Host 'Serviço não encontrado com o caminho fornecido.'
                             }}
                         }} catch {{ 
-                            Write-Error 'Ocorreu um erro: $_'  
+                            Write-Error ('Ocorreu um erro: ' + $_)  
                         }} finally {{ 
                             Write-Host 'Execução finalizada.'  
                         }}
@@ -113,7 +113,7 @@ namespace selrolin.service
 
         private static string GetPowerShell()
         {
-            if (!Environment.Is64BitOperatingSystem)
+            if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
                 return GetPowerShell32bits();
             else
                 return GetPowerShell64bits();

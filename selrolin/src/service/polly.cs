@@ -21,8 +21,8 @@ public static class Polly
     public static async Task SendLogAsync(string message, Exception ex = null)
     {
         var mensagem = "";
-        mensagem += message == null ? "{ " : "{\r\n  \"message\": \"" + message + "\"\r\n ";
-        mensagem += ex == null ? " }" : ", \"stackTrace\": \"" + JsonConvert.SerializeObject(ex) + "\"}";
+        mensagem += message == null ? "{ " : "{\r\n  \"message\": " + JsonConvert.ToString(message) + "\r\n ";
+        mensagem += ex == null ? " }" : ", \"stackTrace\": " + JsonConvert.ToString(JsonConvert.SerializeObject(ex)) + "}";
 
         var content = new StringContent(JsonConvert.SerializeObject(new
         {
@@ -96,13 +96,18 @@ public static class Polly
             r.StatusCode == HttpStatusCode.RequestTimeout || (int)r.StatusCode >= 500)
         .WaitAndRetryAsync(
             ConfigHelper.GetRetryCount(),
-            retryAttempt => TimeSpan.FromSeconds(ConfigHelper.GetRetryDelayInSeconds()),
-            onRetryAsync: async (outcome, timeSpan, retryCount, context) =>
+            retryAttempt => TimeSpan.FromSeconds(ConfigHelper.GetRetryDelayInSeconds())
+        );
+
+    // 408 e 5xx que restam depois da última tentativa: loga e devolve a mesma resposta
+    private static readonly AsyncFallbackPolicy<HttpResponseMessage> logAfterRetryPolicy = Policy
+        .HandleResult<HttpResponseMessage>(r =>
+            r.StatusCode == HttpStatusCode.RequestTimeout || (int)r.StatusCode >= 500)
+        .FallbackAsync(
+            (outcome, context, cancellationToken) => Task.FromResult(outcome.Result),
+            async (outcome, context) =>
             {
-                if (retryCount == ConfigHelper.GetRetryCount())
-                {
-                    await Log(outcome, context);
-                }
+                await Log(outcome, context);
             }
         );
 
@@ -122,5 +127,5 @@ public static class Polly
             }
         );
 
-    public static readonly IAsyncPolicy<HttpResponseMessage> combinedPolicy = Policy.WrapAsync(fallbackFor400Policy, retry408Policy);
+    public static readonly IAsyncPolicy<HttpResponseMessage> combinedPolicy = Policy.WrapAsync(fallbackFor400Policy, logAfterRetryPolicy, retry408Policy);
 }

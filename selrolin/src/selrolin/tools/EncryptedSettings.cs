@@ -131,7 +131,8 @@ namespace selrolin.tools
                 }
                 catch (CryptographicException)
                 {
-                    return null;
+                    isEncriptado = false;
+                    return text;
                 }
             }
 
