@@ -38,6 +38,18 @@ public class InstaladorTests
     }
 
     [Fact]
+    public void DistributorValidation_GravaAPastaDeTrabalhoComoFoiDada()
+    {
+        // uma pasta com as \ do Windows (o MONO_IOMAP=all as traduz nos acessos a arquivo)
+        BusinessCustomActions.directory = Instalacao.Nova().Replace('/', '\\');
+        BusinessCustomActions.keyDistributor = "DIST001";
+
+        BusinessCustomActions.DistributorValidation();
+
+        Assert.Equal(BusinessCustomActions.directory, (string)JObject.Parse(File.ReadAllText(BusinessCustomActions.directory + "MonitorService/.config"))["WorkFolder"]);
+    }
+
+    [Fact]
     public void CreateWindowsServices_ServicoQueNaoPodeSerCriadoParaAInstalacao()
     {
         File.WriteAllLines(Instalacao.EstadoSc, new[] { "Norvia - Integradora Consinco" });

@@ -108,9 +108,11 @@ namespace tortador.distributor.installer.consinco.customactions
         {
             try
             {
-                StreamWriter streamWriter = new StreamWriter(directory + fileLocalLog, true);
-                streamWriter.WriteLine("[" + DateTime.Now.ToString() + "]   " + code + "  -  " + mensagem);
-                streamWriter.Close();
+                using (StreamWriter streamWriter = new StreamWriter(directory + fileLocalLog, true))
+                {
+                    streamWriter.WriteLine("[" + DateTime.Now.ToString() + "]   " + code + "  -  " + mensagem);
+                    streamWriter.Close();
+                }
             }
             catch
             {
@@ -181,7 +183,7 @@ namespace tortador.distributor.installer.consinco.customactions
             version = local.Version;
 
             local.DistributorCode = keyDistributor;
-            local.WorkFolder = directory.Replace(@"\", @"\\");
+            local.WorkFolder = directory;
             local.ServiceName = "Norvia - Integradora Consinco";
             local.ApiMonitor = SettingsConstants.URL_INSTALLER_API;
             
@@ -497,6 +499,10 @@ namespace tortador.distributor.installer.consinco.customactions
                     else if (i == 3)
                     {
                         Log("ERROR_INSTALL_ERROR", string.Format("O processo de instalação finalizou com sucesso. Porém não conseguiu iniciar o serviço {0}.", serviceName));
+                    }
+                    else
+                    {
+                        Thread.Sleep(2000);
                     }
                 }
             }
