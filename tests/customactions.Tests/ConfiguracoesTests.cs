@@ -105,5 +105,9 @@ public class ConfiguracoesTests
         Assert.Equal("segredo", new CryptographyBusiness(pasta).Decrypt(cifrado));
         Assert.NotEqual(32, File.ReadAllBytes(Path.Combine(pasta, "cripto.key")).Length);
         Assert.Equal("texto puro!", new CryptographyBusiness(pasta).Decrypt("texto puro!"));
+        // cifrado com outra chave (arquivo de chave gerado de novo): o valor gravado volta, e nao null
+        string outraPasta = pasta + "-outra";
+        Directory.CreateDirectory(outraPasta);
+        Assert.NotNull(new CryptographyBusiness(pasta).Decrypt(new CryptographyBusiness(outraPasta).Encrypt("segredo")));
     }
 }

@@ -67,7 +67,7 @@ namespace tortador.distributor.monitor.business
       catch (System.FormatException)
       { return text; }
       catch (CryptographicException)
-      { return null; }
+      { return text; }
 
     }
 
