@@ -90,10 +90,13 @@ public static class Polly
         await SendLogAsync(logMessage);
     }
 
+    // 408 e 5xx: repetidos pelo retry e, se restarem depois da última tentativa, logados
+    private static readonly Func<HttpResponseMessage, bool> timeoutOuErroServidor = r =>
+        r.StatusCode == HttpStatusCode.RequestTimeout || (int)r.StatusCode >= 500;
+
     // 408
     private static readonly AsyncRetryPolicy<HttpResponseMessage> retry408Policy = Policy
-        .HandleResult<HttpResponseMessage>(r =>
-            r.StatusCode == HttpStatusCode.RequestTimeout || (int)r.StatusCode >= 500)
+        .HandleResult(timeoutOuErroServidor)
         .WaitAndRetryAsync(
             ConfigHelper.GetRetryCount(),
             retryAttempt => TimeSpan.FromSeconds(ConfigHelper.GetRetryDelayInSeconds())
@@ -101,8 +104,7 @@ public static class Polly
 
     // 408 e 5xx que restam depois da última tentativa: loga e devolve a mesma resposta
     private static readonly AsyncFallbackPolicy<HttpResponseMessage> logAfterRetryPolicy = Policy
-        .HandleResult<HttpResponseMessage>(r =>
-            r.StatusCode == HttpStatusCode.RequestTimeout || (int)r.StatusCode >= 500)
+        .HandleResult(timeoutOuErroServidor)
         .FallbackAsync(
             (outcome, context, cancellationToken) => Task.FromResult(outcome.Result),
             async (outcome, context) =>
